@@ -13,7 +13,7 @@ namespace ManualMusical
         // Restaura la ultima posicion/tamano de la ventana.
         public static void Restaurar(Form ventana, bool prueba)
         {
-            float factor = ventana.DeviceDpi / 96f;
+            float factor; using (var g = Graphics.FromHwnd(IntPtr.Zero)) factor = g.DpiX / 96f;
             ventana.MinimumSize = new Size((int)(380 * factor), (int)(560 * factor));
 
             if (prueba)

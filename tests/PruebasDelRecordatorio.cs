@@ -21,20 +21,28 @@ namespace ManualMusical.Pruebas
             return File.Exists(Aviso) ? File.ReadAllText(Aviso) : null;
         }
 
+        // Programar corre en segundo plano: se espera a que la tarea quede como se pidió
+        // (y sin el XML temporal), para que no se cruce con la llamada siguiente.
+        static void Recordatorio(Puente puente, bool activo, int hora, int minuto, string inicio)
+        {
+            string temporal = Path.Combine(Path.GetTempPath(), "ManualMusical-recordatorio.xml");
+            puente.recordatorio(activo, hora, minuto);
+            Assert.True(Ayuda.Esperar(() => !File.Exists(temporal) && (activo
+                ? File.Exists(Tarea) && File.ReadAllText(Tarea).Contains("T" + inicio + ":00</StartBoundary>")
+                : !File.Exists(Tarea))));
+        }
+
         [Fact]
         public void ProgramaYBorraLaTareaDiaria()
         {
             using (var ventana = Ayuda.Abrir())
             {
                 var puente = Ayuda.Puente(ventana);
-                puente.recordatorio(true, 7, 30);
-                // Otra prueba pudo dejar programada la tarea a otra hora.
-                Assert.True(Ayuda.Esperar(() => File.Exists(Tarea) && File.ReadAllText(Tarea).Contains("T07:30:00</StartBoundary>")));
+                Recordatorio(puente, true, 7, 30, "07:30");
                 string xml = File.ReadAllText(Tarea);
                 Assert.Contains("<Command>" + Application.ExecutablePath + "</Command><Arguments>--recordatorio</Arguments>", xml);
-                puente.recordatorio(false, 7, 30);
-                Assert.True(Ayuda.Esperar(() => !File.Exists(Tarea)));
-                puente.recordatorio(false, 25, 70);
+                Recordatorio(puente, false, 7, 30, null);
+                Recordatorio(puente, true, 25, 70, "23:59");
                 Assert.Contains("\"Hora\":23,\"Minuto\":59", File.ReadAllText(Ayuda.Datos("recordatorio.json")));
             }
         }
@@ -45,7 +53,7 @@ namespace ManualMusical.Pruebas
             using (var ventana = Ayuda.Abrir())
             {
                 var puente = Ayuda.Puente(ventana);
-                puente.recordatorio(true, 0, 0);
+                Recordatorio(puente, true, 0, 0, "00:00");
                 puente.estadoDePractica("{\"ultima\":\"2000-01-01\",\"avisos\":{\"" + Hoy + "\":{\"titulo\":\"Escalas\",\"texto\":\"Diez minutos de escalas\"}}}");
                 Assert.Equal("Escalas\nDiez minutos de escalas", CorrerLaTarea());
             }
@@ -58,13 +66,13 @@ namespace ManualMusical.Pruebas
             {
                 var puente = Ayuda.Puente(ventana);
                 puente.estadoDePractica("{\"ultima\":\"2000-01-01\"}");
-                puente.recordatorio(true, 0, 0);
+                Recordatorio(puente, true, 0, 0, "00:00");
                 Assert.Equal("Hora de practicar\nUnos minutos al día hacen la diferencia.", CorrerLaTarea());
-                puente.recordatorio(false, 0, 0);
+                Recordatorio(puente, false, 0, 0, null);
                 Assert.Null(CorrerLaTarea());
-                puente.recordatorio(true, 23, 59);
+                Recordatorio(puente, true, 23, 59, "23:59");
                 if (DateTime.Now.ToString("HH:mm") != "23:59") Assert.Null(CorrerLaTarea());
-                puente.recordatorio(true, 0, 0);
+                Recordatorio(puente, true, 0, 0, "00:00");
                 puente.estadoDePractica("{\"ultima\":\"" + Hoy + "\"}");
                 Assert.Null(CorrerLaTarea());
             }
@@ -79,6 +87,8 @@ namespace ManualMusical.Pruebas
                 puente.estadoDePractica("{\"ultima\":\"" + Hoy + "\",\"avisos\":{\"" + Hoy + "\":{\"titulo\":\"Ritmo\",\"texto\":\"Palmas en negras\"}}}");
                 puente.probarRecordatorio();
                 Assert.True(Ayuda.Esperar(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == "Palmas en negras")));
+                // Mostrar quita su icono a los 20 s: si quedara, Mono lo cerraría al salir y se caería.
+                Ayuda.Esperar(() => false, 20500);
             }
         }
     }

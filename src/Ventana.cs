@@ -84,7 +84,7 @@ namespace ManualMusical
             core.Settings.UserAgent = core.Settings.UserAgent + " ManualMusicalWindows/" + Programa.Version;
             core.AddHostObjectToScript("puente", new Puente(this));
             await core.AddScriptToExecuteOnDocumentCreatedAsync(Recurso("puente.js"));
-            core.AddWebResourceRequestedFilter("https://app.manualmusical.example/*", CoreWebView2WebResourceContext.All);
+            core.AddWebResourceRequestedFilter(Programa.Inicio + "*", CoreWebView2WebResourceContext.All);
             core.WebResourceRequested += ServirArchivo;
             core.NavigationStarting += (s, e) => { if (!EsPropia(e.Uri)) { e.Cancel = true; AbrirEnNavegador(e.Uri); } };
             core.NewWindowRequested += (s, e) =>
@@ -105,19 +105,19 @@ namespace ManualMusical
             };
             core.DocumentTitleChanged += (s, e) => Text = TituloDeVentana(core.DocumentTitle);
             core.ContainsFullScreenElementChanged += (s, e) => PonerPantallaCompleta(core.ContainsFullScreenElement);
-            core.Navigate("https://app.manualmusical.example/");
+            core.Navigate(Programa.Inicio);
             if (!prueba) BuscarActualizacion();
         }
 
         static bool EsPropia(string uri)
         {
-            return uri.StartsWith("https://app.manualmusical.example/", StringComparison.OrdinalIgnoreCase) ||
+            return uri.StartsWith(Programa.Inicio, StringComparison.OrdinalIgnoreCase) ||
                    uri.StartsWith("about:") || uri.StartsWith("blob:") || uri.StartsWith("data:");
         }
 
         static string TituloDeVentana(string titulo)
         {
-            if (string.IsNullOrWhiteSpace(titulo) || titulo.StartsWith("app.manualmusical.example")) return "Manual Musical";
+            if (string.IsNullOrWhiteSpace(titulo) || titulo.StartsWith(Programa.Host)) return "Manual Musical";
             return titulo.Contains("Manual Musical") ? titulo : titulo + " · Manual Musical";
         }
 
@@ -142,7 +142,7 @@ namespace ManualMusical
         {
             Uri uri;
             if (!Uri.TryCreate(e.Request.Uri, UriKind.Absolute, out uri) ||
-                !string.Equals(uri.Host, "app.manualmusical.example", StringComparison.OrdinalIgnoreCase)) return;
+                !string.Equals(uri.Host, Programa.Host, StringComparison.OrdinalIgnoreCase)) return;
             string ruta = Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/');
             string ultimo = ruta.Substring(ruta.LastIndexOf('/') + 1);
             string relativo = ruta.StartsWith("api/") ? ruta + ".json"

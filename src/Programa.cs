@@ -202,8 +202,8 @@ namespace ManualMusical {
       object avisos;
       Dictionary<string, object> porFecha = estado.TryGetValue("avisos", out avisos)
         ? avisos as Dictionary<string, object> : null;
-      object de; Dictionary<string, object> mensaje = (porFecha != null && porFecha.TryGetValue(hoy, out de))
-        ? de as Dictionary<string, object> : null;
+      object deHoy; Dictionary<string, object> mensaje = (porFecha != null && porFecha.TryGetValue(hoy, out deHoy))
+        ? deHoy as Dictionary<string, object> : null;
       if (mensaje != null) {
         object t;
         if (mensaje.TryGetValue("titulo", out t) && !string.IsNullOrWhiteSpace(t as string)) titulo = (string)t;

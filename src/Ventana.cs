@@ -56,11 +56,10 @@ namespace ManualMusical
                     new CoreWebView2EnvironmentOptions(args));
                 await web.EnsureCoreWebView2Async(entorno);
             }
-            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            catch (WebView2RuntimeNotFoundException)
             {
-                string msgFalta = "Manual Musical necesita el componente WebView2 de Microsoft (el motor de Edge), que no está instalado en esta computadora.\n\n¿Abrir la página de descarga de Microsoft?";
-                if (MessageBox.Show(this, msgFalta, "Manual Musical", MessageBoxButtons.YesNo,
-                        MessageBoxIcon.Warning) == DialogResult.Yes)
+                if (MessageBox.Show(this, "Manual Musical necesita el componente WebView2 de Microsoft (el motor de Edge), que no está instalado en esta computadora.\n\n¿Abrir la página de descarga de Microsoft?",
+                        "Manual Musical", MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes)
                     AbrirEnNavegador("https://go.microsoft.com/fwlink/p/?LinkId=2124703");
                 Close();
                 return;
